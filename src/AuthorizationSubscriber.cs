@@ -31,6 +31,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
 			catch (System.Exception ex)
 			{
 				LogError(ex);
+				throw;
 			}
 		}
 
@@ -79,6 +80,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
 				case "ClearPermissionsForResource": policy = new ClearPermissionsForResourcePolicyStorage(); break;
 				case "AssignUser": policy = new AssignUserPolicyStorage(); break;
 				case "DeassignUser": policy = new DeassignUserPolicyStorage(); break;
+				default: throw new NotSupportedException("Policy '" + policyId + "' is not supported.");
             }
             return policy;
         }
@@ -97,6 +99,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
 			catch (Exception e)
 			{
 				Trace.WriteLine(e.Message);
+				throw;
 			}
         }
     }
@@ -122,6 +125,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
 			catch (Exception e)
 			{
 				Trace.WriteLine(e.Message);
+				throw;
 			}
         }
     }
@@ -144,6 +148,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
 			catch (Exception e)
 			{
 				Trace.WriteLine(e.Message);
+				throw;
 			}
         }
     }
@@ -169,6 +174,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
 			catch (Exception e)
 			{
 				Trace.WriteLine(e.Message);
+				throw;
 			}
         }
     }
@@ -197,6 +203,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
 			catch (Exception e)
 			{
 				Trace.WriteLine(e.Message);
+				throw;
 			}
         }
     }
@@ -219,6 +226,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
 			catch (Exception e)
 			{
 				Trace.WriteLine(e.Message);
+				throw;
 			}
         }
     }
@@ -244,6 +252,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
 			catch (Exception e)
 			{
 				Trace.WriteLine(e.Message);
+				throw;
 			}
         }
     }
@@ -272,6 +281,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
 			catch (Exception e)
 			{
 				Trace.WriteLine(e.Message);
+				throw;
 			}
         }
     }
@@ -294,6 +304,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
 			catch (Exception e)
 			{
 				Trace.WriteLine(e.Message);
+				throw;
 			}
         }
     }
@@ -320,6 +331,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
 			catch (Exception e)
 			{
 				Trace.WriteLine(e.Message);
+				throw;
 			}
         }
     }
@@ -358,6 +370,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
 			catch (Exception e)
 			{
 				Trace.WriteLine(e.Message);
+				throw;
 			}
         }
     }
@@ -396,6 +409,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
 			catch (Exception e)
 			{
 				Trace.WriteLine(e.Message);
+				throw;
 			}
         }
     }
@@ -436,6 +450,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
 			catch (Exception e)
 			{
 				Trace.WriteLine(e.Message);
+				throw;
 			}
         }
     }
@@ -476,6 +491,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
 			catch (Exception e)
 			{
 				Trace.WriteLine(e.Message);
+				throw;
 			}
         }
     }
@@ -516,6 +532,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
 			catch (Exception e)
 			{
 				Trace.WriteLine(e.Message);
+				throw;
 			}
         }
     }
@@ -556,6 +573,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
 			catch (Exception e)
 			{
 				Trace.WriteLine(e.Message);
+				throw;
 			}
         }
     }
@@ -582,6 +600,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
 			catch (Exception e)
 			{
 				Trace.WriteLine(e.Message);
+				throw;
 			}
         }
     }
@@ -607,6 +626,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
 			catch (Exception e)
 			{
 				Trace.WriteLine(e.Message);
+				throw;
 			}
         }
     }
@@ -632,6 +652,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
 			catch (Exception e)
 			{
 				Trace.WriteLine(e.Message);
+				throw;
 			}
         }
     }

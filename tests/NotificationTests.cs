@@ -55,9 +55,9 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber.Tests
         }
 
         [Theory]
-        [InlineData("Unknown", "S:roleId={0},roleName=Admins", "System.NullReferenceException")]
-        [InlineData("AddRole", "S:roleId={0}", "roleName")]
-        public void FailedNotificationIsTracedAndCallsNothing(string policyId, string items, string traced)
+        [InlineData("Unknown", "S:roleId={0},roleName=Admins", typeof(NotSupportedException))]
+        [InlineData("AddRole", "S:roleId={0}", typeof(KeyNotFoundException))]
+        public void FailedNotificationIsTracedThrownAndCallsNothing(string policyId, string items, Type thrown)
         {
             SqlServer.Program.Calls.Clear();
             StringWriter log = new StringWriter();
@@ -65,14 +65,14 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber.Tests
             Trace.Listeners.Add(listener);
             try
             {
-                new AuthorizationSubscriber().Notification(Document(policyId, items));
+                Assert.Throws(thrown, () => new AuthorizationSubscriber().Notification(Document(policyId, items)));
             }
             finally
             {
                 Trace.Listeners.Remove(listener);
             }
 
-            Assert.Contains(traced, log.ToString());
+            Assert.Contains(thrown.FullName, log.ToString());
             Assert.Empty(SqlServer.Program.Calls);
         }
 
