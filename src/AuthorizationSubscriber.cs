@@ -28,7 +28,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
 				PolicyStorageBase policyStorage = PolicyStorageBuilder.CreatePolicyStorage(policyDocumentReadWrite.Policy.Id);
 				policyStorage.SavePolicy(policyDocumentReadWrite.Policy);
 			}
-			catch (System.Exception ex)
+			catch (Exception ex)
 			{
 				LogError(ex);
 				throw;
@@ -94,7 +94,7 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
 			{
 				this.db.ExecuteNonQuery(
 					"AUTHZ_CLEAR_ALL_POLICIES",
-					(SqlParameter[])null);
+					null);
 			}
 			catch (Exception e)
 			{
