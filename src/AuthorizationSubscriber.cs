@@ -262,15 +262,15 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
         {
 			try
 			{
-				Dictionary<string, string>[] tasksCollection = GetActions(policyElement);
+				Dictionary<string, string>[] operationsCollection = GetActions(policyElement);
 				SqlParameter sqlparId = new SqlParameter("ID", SqlDbType.UniqueIdentifier);
 				SqlParameter sqlparName = new SqlParameter("NAME", SqlDbType.NVarChar);
 				SqlParameter sqlparIsGroup = new SqlParameter("IS_GROUP", SqlDbType.Bit);
 				sqlparIsGroup.Value = false;
-				foreach (Dictionary<string, string> task in tasksCollection)
+				foreach (Dictionary<string, string> operation in operationsCollection)
 				{
-					sqlparId.Value = new Guid(task["operationId"]);
-					sqlparName.Value = task["operationName"];
+					sqlparId.Value = new Guid(operation["operationId"]);
+					sqlparName.Value = operation["operationName"];
 					this.db.ExecuteNonQuery(
 						"AUTHZ_INS_ACTION",
 						sqlparId,
@@ -291,11 +291,11 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
         {
 			try
 			{
-				Dictionary<string, string>[] tasksCollection = GetActions(policyElement);
+				Dictionary<string, string>[] operationsCollection = GetActions(policyElement);
 				SqlParameter sqlparId = new SqlParameter("ID", SqlDbType.UniqueIdentifier);
-				foreach (Dictionary<string, string> task in tasksCollection)
+				foreach (Dictionary<string, string> operation in operationsCollection)
 				{
-					sqlparId.Value = new Guid(task["operationId"]);
+					sqlparId.Value = new Guid(operation["operationId"]);
 					this.db.ExecuteNonQuery(
 						"AUTHZ_DEL_ACTION",
 						sqlparId);
@@ -314,14 +314,14 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
         {
 			try
 			{
-				Dictionary<string, string>[] tasksCollection = GetActions(policyElement);
+				Dictionary<string, string>[] operationsCollection = GetActions(policyElement);
 				SqlParameter sqlparId = new SqlParameter("ID", SqlDbType.UniqueIdentifier);
 				SqlParameter sqlparName = new SqlParameter("NAME", SqlDbType.NVarChar);
 				SqlParameter sqlparIsGroup = new SqlParameter("IS_GROUP", SqlDbType.Bit);
-				foreach (Dictionary<string, string> task in tasksCollection)
+				foreach (Dictionary<string, string> operation in operationsCollection)
 				{
-					sqlparId.Value = new Guid(task["operationId"]);
-					sqlparName.Value = task["operationName"];
+					sqlparId.Value = new Guid(operation["operationId"]);
+					sqlparName.Value = operation["operationName"];
 					this.db.ExecuteNonQuery(
 						"AUTHZ_UPD_ACTION",
 						sqlparId,
