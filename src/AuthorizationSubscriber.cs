@@ -317,7 +317,6 @@ namespace MinoTia.Security.Authorization.AuthorizationSubscriber
 				Dictionary<string, string>[] operationsCollection = GetActions(policyElement);
 				SqlParameter sqlparId = new SqlParameter("ID", SqlDbType.UniqueIdentifier);
 				SqlParameter sqlparName = new SqlParameter("NAME", SqlDbType.NVarChar);
-				SqlParameter sqlparIsGroup = new SqlParameter("IS_GROUP", SqlDbType.Bit);
 				foreach (Dictionary<string, string> operation in operationsCollection)
 				{
 					sqlparId.Value = new Guid(operation["operationId"]);
