@@ -6,9 +6,7 @@ using System.Data.SqlClient;
 using System.Data;
 
 using MinoTia.Security.Authorization.DataUtil;
-using Lagash.Xacml.Core;
 using Lagash.Xacml.Core.Policy;
-using Lagash.Xacml.Core.Context;
 
 
 namespace MinoTia.Security.Authorization.AuthorizationSubscriber

@@ -2,14 +2,6 @@
 // only the policy members that the AuthorizationSubscriber reads, as plain classes that WCF can fill.
 using System.Collections.Generic;
 
-namespace Lagash.Xacml.Core.Context
-{
-    // no member of this namespace is called; a type makes it exist for the subscriber's using line
-    internal class ContextDocumentReadWrite
-    {
-    }
-}
-
 namespace Lagash.Xacml.Core.Policy
 {
     public class PolicyDocumentReadWrite
